@@ -108,11 +108,11 @@ public sealed class LicenseManager : ILicenseManager
     {
         // Storefront licensing overrides any stored token, whether present, tampered or expired.
         if (_options.LicensedByStorefront)
-            return new LicenseInfo(LicenseStatus.Storefront, LicenseTier.Standard | LicenseTier.Cloud, null, null,
+            return new LicenseInfo(LicenseStatus.Storefront, LicenseTier.Core | LicenseTier.Cloud, null, null,
                 "Licensed through the store this copy came from.");
 
         if (token is null)
-            return new LicenseInfo(LicenseStatus.None, LicenseTier.None, null, null,
+            return new LicenseInfo(LicenseStatus.Unlicensed, LicenseTier.None, null, null,
                 "No license on this machine. Enter your key to activate.");
 
         var masked = Mask(token.LicenseKey);
