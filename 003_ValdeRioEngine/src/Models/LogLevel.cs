@@ -1,0 +1,8 @@
+namespace ValdeRio.Engine.Models;
+
+public enum LogLevel
+{
+    Info,
+    Warning,
+    Error,
+}

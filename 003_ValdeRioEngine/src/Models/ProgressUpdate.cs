@@ -1,0 +1,3 @@
+namespace ValdeRio.Engine.Models;
+
+public sealed record ProgressUpdate(bool IsActive, string Title, string? Detail, double? Percent);

@@ -1,0 +1,3 @@
+namespace ValdeRio.Engine.Models;
+
+public sealed record StatusUpdate(string Module, string Message);

@@ -1,0 +1,31 @@
+using Microsoft.Extensions.DependencyInjection;
+
+namespace ValdeRio.Engine;
+
+/// <summary>How the program registers the engine, its background work, licensing and launchers.</summary>
+public static class ServiceCollectionExtensions
+{
+    /// <summary>The engine's services, on the given configuration, log and manifest files.</summary>
+    public static IServiceCollection AddValdeRioEngine(this IServiceCollection services, string configPath, string logPath, string manifestPath)
+    {
+        return services;
+    }
+
+    /// <summary>The hosted service that does the engine's work while it runs.</summary>
+    public static IServiceCollection AddValdeRioBackgroundRunner(this IServiceCollection services)
+    {
+        return services;
+    }
+
+    /// <summary>The licence services.</summary>
+    public static IServiceCollection AddValdeRioLicensing(this IServiceCollection services)
+    {
+        return services;
+    }
+
+    /// <summary>The launcher adapters.</summary>
+    public static IServiceCollection AddValdeRioPlatforms(this IServiceCollection services)
+    {
+        return services;
+    }
+}
