@@ -120,6 +120,6 @@ public partial class HydraDialog : System.Windows.Window
     }
 
     /// <summary>The shape every question in this launcher takes: two choices, the second the one that does it.</summary>
-    public static bool Confirm(System.Windows.Window? owner, string caption, string headline, string body, string yes, string no, string? footnote = null) =>
-        Ask(owner, caption, headline, body, items: null, footnote, new DialogChoice(no, false), new DialogChoice(yes, true)) is true;
+    public static bool Confirm(System.Windows.Window? owner, string title, string message, string detail, string primaryText, string secondaryText = "Cancel", string? note = null) =>
+        Ask(owner, title, message, detail, items: null, note, new DialogChoice(secondaryText, false), new DialogChoice(primaryText, true)) is true;
 }

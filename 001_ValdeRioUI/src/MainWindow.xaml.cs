@@ -430,7 +430,7 @@ public partial class MainWindow : Window
                 StoreDecision.Always,
                 false,
                 "Store them now, and store games found at home from now on without asking. Change it under Settings, Advanced."),
-            new DialogChoice("Not now", StoreDecision.NotNow, false,
+            new DialogChoice("Not now", StoreDecision.Skip, false,
                 "Leave them where they are. You will be asked again next time.")) as StoreDecision?
             ?? default;
     }
@@ -455,7 +455,7 @@ public partial class MainWindow : Window
                 "ValdeRio could not ask about your other libraries",
                 MessageBoxButton.OK,
                 MessageBoxImage.Error);
-            return OtherLibraryDecision.NotNow;
+            return OtherLibraryDecision.Ignore;
         }
     }
 
@@ -471,14 +471,14 @@ public partial class MainWindow : Window
             $"{char.ToUpperInvariant(args.Problem[0])}{args.Problem[1..]}. The game still runs while compressed, only with slower loads. What would you like to do?",
             null,
             null,
-            new DialogChoice("Try again", DecompressDecision.Retry, true, "Decompress it now, where it is."),
+            new DialogChoice("Try again", DecompressDecision.RetryWithMore, true, "Decompress it now, where it is."),
             new DialogChoice("Move it to a faster drive", DecompressDecision.Move, false,
                 "Copy it, plain, to the fastest included drive with room."),
-            new DialogChoice("Leave it compressed", DecompressDecision.LeaveCompressed, false,
+            new DialogChoice("Leave it compressed", DecompressDecision.KeepCompressed, false,
                 "Keep it as it is. You will not be asked again for this game."),
-            new DialogChoice("Later", DecompressDecision.NotNow, false,
+            new DialogChoice("Later", DecompressDecision.Skip, false,
                 "Ask again another time.")) as DecompressDecision?
-            ?? DecompressDecision.NotNow;
+            ?? DecompressDecision.Skip;
     }
 
     /// <summary>

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Windows.Threading;
 using ValdeRio.Engine.Abstractions;
 using ValdeRio.Engine.Models;
@@ -38,7 +39,7 @@ public static class UninstallFlow
             var licensing = services.GetService<ILicenseManager>();
             // Only an active licence holds a seat on the server, so anything else has nothing to
             // release.
-            if (licensing is null || licensing.GetInfo().Status != LicenseStatus.Active)
+            if (licensing is null || licensing.GetInfo().Status != LicenseStatus.Valid)
             {
                 return;
             }

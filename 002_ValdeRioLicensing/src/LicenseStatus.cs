@@ -12,4 +12,7 @@ public enum LicenseStatus
     HardwareMismatch = 3,
     Tampered = 4,
     Storefront = 5,
+
+    /// <summary>A development install; Settings hides the licence card for it. No check in this build sets it.</summary>
+    Development = 6,
 }

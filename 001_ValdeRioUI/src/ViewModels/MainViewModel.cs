@@ -721,7 +721,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
     private void AskOtherLibrary(OtherLibraryInstallsDetectedEventArgs args)
     {
         // A missing dialog counts as Later, which leads to the user being asked again next time.
-        var decision = ConfirmOtherLibraryRequested?.Invoke(args) ?? OtherLibraryDecision.Later;
+        var decision = ConfirmOtherLibraryRequested?.Invoke(args) ?? OtherLibraryDecision.Ignore;
         _ = HandleOtherLibraryDecisionAsync(args, decision);
     }
 
@@ -744,8 +744,8 @@ public sealed class MainViewModel : ObservableObject, IDisposable
 
         switch (decision)
         {
-            case OtherLibraryDecision.Store:
-            case OtherLibraryDecision.Forever:
+            case OtherLibraryDecision.Manage:
+            case OtherLibraryDecision.Always:
                 // Unlike the home-installs case, no approved paths are passed; the planner decides
                 // from the recorded decision.
                 QueueOrganize(args.Installs.Count == 1

@@ -33,10 +33,10 @@ private string _statusMessage;
 private static readonly (GamePlatform Platform, string DisplayName)[] Catalog =
 [
     (GamePlatform.Steam,   nameof(GamePlatform.Steam)),
-    (GamePlatform.Epic,    "Epic Games"),
-    (GamePlatform.GOG,     "GOG Galaxy"),
-    (GamePlatform.Ubisoft, "Ubisoft Connect"),
-    (GamePlatform.EA,      "EA app")
+    (GamePlatform.EpicGames, "Epic Games"),
+    (GamePlatform.GOGGalaxy, "GOG Galaxy"),
+    (GamePlatform.UbisoftConnect, "Ubisoft Connect"),
+    (GamePlatform.EAApp,   "EA app")
 ];
 
 public PlatformSelectionViewModel(

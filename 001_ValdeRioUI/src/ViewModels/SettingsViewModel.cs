@@ -570,11 +570,11 @@ public sealed class SettingsViewModel : ObservableObject
     /// <summary>The launcher's name as the settings dialog shows it.</summary>
     private static string DisplayName(GamePlatform platform) => platform switch
     {
-        GamePlatform.Epic => "Epic Games",
-        GamePlatform.Ubisoft => "Ubisoft Connect",
-        GamePlatform.EA => "EA app",
-        GamePlatform.GOG => "GOG Galaxy",
-        GamePlatform.Xbox => "Xbox PC",
+        GamePlatform.EpicGames => "Epic Games",
+        GamePlatform.UbisoftConnect => "Ubisoft Connect",
+        GamePlatform.EAApp => "EA app",
+        GamePlatform.GOGGalaxy => "GOG Galaxy",
+        GamePlatform.XboxPC => "Xbox PC",
         _ => "Steam",
     };
 
