@@ -158,7 +158,7 @@ public static class TankPreview
             // Speeds stay zero because no benchmark runs for a preview; free and spare space are
             // the same figure here.
             return new DriveCapacity(
-                DriveKey: driveKey + Path.DirectorySeparatorChar,
+                DriveKey: driveKey,
                 Path: driveKey,
                 OptimalBytesPerSec: 0,
                 SequentialBytesPerSec: 0,

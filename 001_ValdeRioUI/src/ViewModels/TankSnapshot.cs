@@ -245,7 +245,7 @@ public static class TankSnapshotBuilder
         {
             // Sizes divide by 1024³, so a game of 53,687,091,200 bytes reads as 50 GB.
             var gigabytes = game.SizeDistribution.TotalBytes / BytesPerGB;
-            var stored = game.Status == GameStatus.Moved;
+            var stored = game.Status == GameStatus.Stored;
             // The recorded path is normalized to a drive key so it compares against the home key
             // and map keys in the same form.
             var recordedKey = DriveRules.NormalizeDriveKey(game.VirtualPath);

@@ -16,8 +16,8 @@ public sealed record DriveCapacity(
     bool Benchmarked,
     string Notes)
 {
-    /// <summary>Free space as the volume reports it, before any reserve.</summary>
-    public long RawFreeBytes { get; init; }
+    /// <summary>Free space as the volume reports it, before any reserve; <see cref="FreeBytes"/> unless set.</summary>
+    public long RawFreeBytes { get; init; } = FreeBytes;
 
     /// <summary>Bytes used on the drive that no game accounts for.</summary>
     public long OtherUsedBytes { get; init; }

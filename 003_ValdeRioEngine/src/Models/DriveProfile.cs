@@ -21,8 +21,14 @@ public sealed class DriveProfile
     public int SpeedRank { get; init; }
 
     /// <summary>The short label the UI shows for a kind.</summary>
-    public static string DescribeKind(DriveKind kind)
+    public static string DescribeKind(DriveKind kind) => kind switch
     {
-        throw new NotImplementedException();
-    }
+        DriveKind.Nvme => "NVMe SSD",
+        DriveKind.Ssd => "SSD",
+        DriveKind.Hdd => "Hard disk",
+        DriveKind.Removable => "USB drive",
+        DriveKind.Network => "Network drive",
+        DriveKind.Virtual => "Virtual drive",
+        _ => "Unknown drive",
+    };
 }

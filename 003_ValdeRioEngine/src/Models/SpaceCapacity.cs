@@ -22,12 +22,15 @@ public sealed class SpaceCapacity
 
     public IEnumerable<DriveCapacity> Included => _drives.Where(drive => !drive.IsHome);
 
+    /// <summary>Drives a launcher installs onto that are neither home nor included.</summary>
+    public IReadOnlyList<DriveCapacity> OtherHomes { get; init; } = [];
+
     /// <summary>Every drive a launcher installs onto.</summary>
-    public IEnumerable<DriveCapacity> Homes => _drives.Where(drive => drive.IsHome || drive.Launchers.Length > 0);
+    public IEnumerable<DriveCapacity> Homes => _drives.Where(drive => drive.IsHome || drive.Launchers.Length > 0).Concat(OtherHomes);
 
     /// <summary>One sentence about the home drive, for the caption under the tank.</summary>
-    public string DescribeHome()
-    {
-        throw new NotImplementedException();
-    }
+    public string DescribeHome() => Home is not { } home
+        ? string.Empty
+        : $"{home.DriveKey} has {SizeDistribution.Humanize(home.FreeBytes)} free for new downloads; " +
+          $"your other drives can take {SizeDistribution.Humanize(UsableTotal)} more.";
 }
