@@ -42,7 +42,7 @@ public static class LicenseKeyFormat
         var raw = new string(input.ToUpperInvariant().Where(char.IsLetterOrDigit).ToArray());
         // The prefix is stripped before the length check, so a key typed with or without GH gives
         // the same 20 characters.
-        if (raw.StartsWith("GH", StringComparison.Ordinal))
+        if (raw.Length == Groups * GroupLength + 2 && raw.StartsWith("GH", StringComparison.Ordinal))
             raw = raw[2..];
         raw = raw.Replace('O', '0').Replace('I', '1').Replace('L', '1');
 
