@@ -70,6 +70,26 @@ public sealed class HydraConfig
     /// <summary>Warnings, in words for a person, about settings the engine cannot act on.</summary>
     public IEnumerable<string> Validate()
     {
-        throw new NotImplementedException();
+        if (string.IsNullOrWhiteSpace(SteamLibraryPath))
+        {
+            yield return "No home Steam library is set, so ValdeRio does not know where new games arrive. Run Setup to choose it.";
+        }
+
+        if (Drives.Count == 0)
+        {
+            yield return "No drive is included, so ValdeRio has nowhere to store games. Include one under Drives.";
+        }
+
+        foreach (var drive in Drives)
+        {
+            if (HomeDriveKey.Length > 0 && string.Equals(drive.DriveKey, HomeDriveKey, StringComparison.OrdinalIgnoreCase))
+            {
+                yield return $"{drive.Path} is on the home drive {HomeDriveKey}; games stored there free no space on it.";
+            }
+            else if (DriveRules.ExcludeDrives.Contains(drive.DriveKey, StringComparer.OrdinalIgnoreCase))
+            {
+                yield return $"{drive.Path} is on {drive.DriveKey}, which is excluded, so no game is stored there.";
+            }
+        }
     }
 }

@@ -6,6 +6,13 @@ public sealed record LogEntry(DateTimeOffset Time, LogLevel Level, string Module
     /// <summary>One line: local time, level, module, message, and the exception's message.</summary>
     public string ToDisplayLine()
     {
-        throw new NotImplementedException();
+        var line = $"{Time.ToLocalTime():yyyy-MM-dd HH:mm:ss} {Level,-7} [{Module}] {Message}";
+        if (Exception is not null)
+        {
+            line += $" ({Exception.Message})";
+        }
+
+        // A message or exception text spanning lines would break the one-line-per-entry log.
+        return line.ReplaceLineEndings(" ");
     }
 }

@@ -17,6 +17,16 @@ public sealed class SizeDistribution
     /// <summary>A byte count as a person reads it: "812 MB", "41.2 GB", "1.8 TB".</summary>
     public static string Humanize(long bytes)
     {
-        throw new NotImplementedException();
+        string[] units = ["bytes", "KB", "MB", "GB", "TB", "PB"];
+        double value = bytes;
+        var unit = 0;
+        while (Math.Abs(value) >= 1024 && unit < units.Length - 1)
+        {
+            value /= 1024;
+            unit++;
+        }
+
+        // Tenths only from gigabytes up, where they still mean something on a drive.
+        return unit < 3 ? $"{value:0} {units[unit]}" : $"{value:0.#} {units[unit]}";
     }
 }
