@@ -1,4 +1,5 @@
 using ValdeRio.Engine.Models;
+using Xunit;
 using ValdeRio.UI.ViewModels;
 
 namespace ValdeRio.Tests;

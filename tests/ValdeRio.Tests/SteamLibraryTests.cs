@@ -4,6 +4,7 @@ using ValdeRio.Engine.Abstractions;
 using ValdeRio.Engine.Discovery;
 using ValdeRio.Engine.Models;
 using ValdeRio.UI.ViewModels;
+using Xunit;
 
 namespace ValdeRio.Tests;
 
