@@ -1,6 +1,6 @@
 using ValdeRio.Engine.Models;
-using Xunit;
 using ValdeRio.UI.ViewModels;
+using Xunit;
 
 namespace ValdeRio.Tests;
 
