@@ -1,4 +1,6 @@
+using System.Reflection;
 using Microsoft.Extensions.DependencyInjection;
+using ValdeRio.Licensing;
 
 namespace ValdeRio.Engine;
 
@@ -17,10 +19,38 @@ public static class ServiceCollectionExtensions
         return services;
     }
 
-    /// <summary>The licence services.</summary>
+    /// <summary>
+    /// The licence services. The licence server is the http or https address that
+    /// <c>VALDERIO_LICENSE_SERVER</c> holds; without one, requests go to a placeholder that never
+    /// answers, so activation reports the server unreachable and the copy stays unlicensed.
+    /// </summary>
     public static IServiceCollection AddValdeRioLicensing(this IServiceCollection services)
     {
+        // The program runs on Windows. Elsewhere (tests) both still construct, and their reads fail
+        // into "no licence" and a hardware ID made of fewer values, as on an unreadable Windows.
+#pragma warning disable CA1416
+        services.AddSingleton<ILicenseStore, DpapiLicenseStore>();
+        services.AddSingleton<IHardwareIdProvider, WindowsHardwareIdProvider>();
+#pragma warning restore CA1416
+        services.AddSingleton<ILicenseServerClient>(_ => new LicenseServerClient(
+            new HttpClient { BaseAddress = LicenseServer() },
+            Assembly.GetEntryAssembly()?.GetName().Version?.ToString(3)));
+        services.AddSingleton(LicenseTokenVerifier.Default);
+        // Default options: nothing here or anywhere else licenses a copy by its storefront.
+        services.AddSingleton(new LicenseOptions());
+        services.AddSingleton<ILicenseManager, LicenseManager>();
+        services.AddSingleton<ILicenseService, LicenseService>();
         return services;
+
+        static Uri LicenseServer()
+        {
+            var raw = Environment.GetEnvironmentVariable("VALDERIO_LICENSE_SERVER");
+            // Only absolute http or https addresses count; surrounding spaces are trimmed first.
+            return raw is not null && Uri.TryCreate(raw.Trim(), UriKind.Absolute, out var server)
+                && server.Scheme is "http" or "https"
+                ? server
+                : new Uri("https://license.example/");
+        }
     }
 
     /// <summary>The launcher adapters.</summary>
