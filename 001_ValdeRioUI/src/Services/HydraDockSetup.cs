@@ -42,7 +42,7 @@ public static class HydraDockSetup
         services.AddSingleton(provider =>
             Controller() is not null
                 ? new DockViewModel(provider.GetRequiredService<DockWatcher>())
-                : new DockViewModel(provider.GetRequiredService<LocalDockSource>(), usbStandIn: true));
+                : new DockViewModel(provider.GetRequiredService<LocalDockSource>(), isPrototype: true));
 
         return services;
     }

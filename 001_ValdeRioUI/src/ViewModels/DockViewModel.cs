@@ -17,7 +17,7 @@ public sealed class DockViewModel : ObservableObject, IDisposable
     private bool _disposed;
     private string _lastChangeText = string.Empty;
 
-    public DockViewModel(IDockSource source, bool isPrototype)
+    public DockViewModel(IDockSource source, bool isPrototype = false)
     {
         _source = source ?? throw new ArgumentNullException(nameof(source));
         // This captures the dispatcher of the constructing thread, so the view model must be

@@ -1,0 +1,7 @@
+namespace ValdeRio.Engine.HydraDrive.Dock;
+
+public enum DockBlockKind
+{
+    Base,
+    Extender,
+}
