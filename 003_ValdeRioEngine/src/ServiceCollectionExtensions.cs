@@ -17,6 +17,11 @@ public static class ServiceCollectionExtensions
         services.AddSingleton<IStatusService, StatusService>();
         services.AddSingleton<IOperationCoordinator, OperationCoordinator>();
         services.AddSingleton<IRuleResolver, RuleResolver>();
+        services.AddSingleton<IJunctionService, JunctionService>();
+        services.AddSingleton<IFolderAccessService, FolderAccessService>();
+        services.AddSingleton<ILauncherActivity, LauncherActivity>();
+        services.AddSingleton<IElevatedSwap, ElevatedSwap>();
+        services.AddSingleton<GameMover>();
         return services;
     }
 
