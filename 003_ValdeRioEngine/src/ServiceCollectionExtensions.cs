@@ -25,6 +25,7 @@ public static class ServiceCollectionExtensions
         services.AddSingleton<ISteamLibraryLocator, SteamLibraryLocator>();
         services.AddSingleton<IDriveProfiler, DriveProfiler>();
         services.AddSingleton<ISpaceManager, SpaceManager>();
+        services.AddSingleton<IStartupScanService, StartupScanService>();
         return services;
     }
 

@@ -32,4 +32,10 @@ public sealed class ManifestGameEntry
 
     /// <summary>Why the game could not be moved, in words; null when nothing blocks it.</summary>
     public string? Blocked { get; set; }
+
+    /// <summary>
+    /// The person's answer for a game in a Steam library other than the home one (Manage or
+    /// Leave); null until asked, so the question comes back.
+    /// </summary>
+    public OtherLibraryDecision? OtherLibrary { get; set; }
 }

@@ -12,6 +12,14 @@ public sealed class PurgeReport
 
     public string Describe()
     {
-        throw new NotImplementedException();
+        var size = SizeDistribution.Humanize(Bytes);
+        if (Folders == 0)
+        {
+            return "No leftover folders were found.";
+        }
+
+        return DryRun
+            ? $"{Folders} leftover folder(s) hold {size}; nothing was deleted."
+            : $"{Folders} leftover folder(s) removed; {size} came back.";
     }
 }

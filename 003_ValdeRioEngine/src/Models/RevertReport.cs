@@ -15,6 +15,7 @@ public sealed class RevertReport
     /// <summary>One sentence, such as "11 of 12 games are home; Foo needs 40 GB more on C:".</summary>
     public string Describe()
     {
-        throw new NotImplementedException();
+        var home = $"{Returned} of {Total} {(Total == 1 ? "game is" : "games are")} home";
+        return Problems.Count == 0 ? home : $"{home}; {string.Join("; ", Problems)}";
     }
 }
