@@ -1,6 +1,7 @@
 using System.Reflection;
 using Microsoft.Extensions.DependencyInjection;
 using ValdeRio.Engine.Abstractions;
+using ValdeRio.Engine.Platforms;
 using ValdeRio.Licensing;
 
 namespace ValdeRio.Engine;
@@ -31,6 +32,9 @@ public static class ServiceCollectionExtensions
     /// <summary>The hosted service that does the engine's work while it runs.</summary>
     public static IServiceCollection AddValdeRioBackgroundRunner(this IServiceCollection services)
     {
+        services.AddSingleton<IEngineController, EngineController>();
+        services.AddSingleton<IMaintenanceScheduler, MaintenanceScheduler>();
+        services.AddHostedService<BackgroundRunner>();
         return services;
     }
 
@@ -71,6 +75,8 @@ public static class ServiceCollectionExtensions
     /// <summary>The launcher adapters.</summary>
     public static IServiceCollection AddValdeRioPlatforms(this IServiceCollection services)
     {
+        services.AddSingleton<SteamPlatformAdapter>();
+        services.AddSingleton<PlatformAdapterFactory>();
         return services;
     }
 }
