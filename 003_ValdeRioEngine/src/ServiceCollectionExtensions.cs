@@ -1,4 +1,5 @@
 using Microsoft.Extensions.DependencyInjection;
+using ValdeRio.Engine.Abstractions;
 
 namespace ValdeRio.Engine;
 
@@ -8,6 +9,7 @@ public static class ServiceCollectionExtensions
     /// <summary>The engine's services, on the given configuration, log and manifest files.</summary>
     public static IServiceCollection AddValdeRioEngine(this IServiceCollection services, string configPath, string logPath, string manifestPath)
     {
+        services.AddSingleton<IStoragePlanningService, StoragePlanningService>();
         return services;
     }
 

@@ -13,6 +13,8 @@ public sealed class ApplyResult
     /// <summary>One sentence for the status line.</summary>
     public string Describe()
     {
-        throw new NotImplementedException();
+        var freed = BytesFreed > 0 ? $", freeing {SizeDistribution.Humanize(BytesFreed)} at home" : string.Empty;
+        var failed = Failed > 0 ? $"; {Failed} could not be moved and stayed where they were" : string.Empty;
+        return $"{Moved} game(s) moved{freed}{failed}.";
     }
 }

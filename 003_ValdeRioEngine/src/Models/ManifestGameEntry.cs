@@ -27,6 +27,9 @@ public sealed class ManifestGameEntry
 
     public long CompressedBytes { get; set; }
 
+    /// <summary>True when the person chose to leave it compressed, so playing it again asks nothing.</summary>
+    public bool KeepCompressed { get; set; }
+
     /// <summary>The <c>GamePlatform</c> name of the launcher that installed it.</summary>
     public string? Platform { get; set; }
 
