@@ -22,6 +22,10 @@ public static class ServiceCollectionExtensions
         services.AddSingleton<ILauncherActivity, LauncherActivity>();
         services.AddSingleton<IElevatedSwap, ElevatedSwap>();
         services.AddSingleton<GameMover>();
+        services.AddSingleton<ISteamLibraryLocator, SteamLibraryLocator>();
+        services.AddSingleton<IDriveProfiler, DriveProfiler>();
+        services.AddSingleton<ISpaceManager, SpaceManager>();
+        services.AddSingleton<IStartupScanService, StartupScanService>();
         services.AddSingleton<IStoragePlanningService, StoragePlanningService>();
         return services;
     }
