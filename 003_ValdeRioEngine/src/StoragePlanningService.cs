@@ -9,9 +9,10 @@ namespace ValdeRio.Engine;
 /// <summary>
 /// Decides where every game belongs, in the UI's own words: a game moves whole; hot games go to the
 /// fastest included drive with room, cold ones to the slowest; a pin wins; a left-alone game never
-/// moves; a game at home waits for the person's yes unless ConvertExisting is on. The included
-/// drives are taken in the configuration's order, fastest first, as the tank draws them, and their
-/// room is the capacity report's, which already keeps each drive's reserve and limit.
+/// moves; a game at home waits for the person's yes unless ConvertExisting is on, and one in another
+/// library for the answer the scan asked for. The included drives are taken in the configuration's
+/// order, fastest first, as the tank draws them, and their room is the capacity report's, which
+/// already keeps each drive's reserve and limit.
 /// </summary>
 public sealed class StoragePlanningService(
     IRuleResolver rules,
@@ -42,7 +43,16 @@ public sealed class StoragePlanningService(
         {
             var bytes = game.SizeDistribution.TotalBytes;
             var current = CurrentDrive(game, config);
-            if (current is null && !config.ConvertExisting && !approved.Contains(Trim(game.VirtualPath)))
+
+            // A game in another library moves once the person said Manage; with the policy Manage it
+            // waits like a game at home, otherwise the scan's own question comes first.
+            var waits = game.Status != GameStatus.Stored && game.OtherLibrary != OtherLibraryDecision.Manage;
+            if (waits && current is not null && config.Placement.OtherLibraries != OtherLibraryPolicy.Manage)
+            {
+                continue;
+            }
+
+            if (waits && !config.ConvertExisting && !approved.Contains(Trim(game.VirtualPath)))
             {
                 waiting.Add(new DetectedInstall { Name = game.Name, Path = game.VirtualPath, SizeBytes = bytes });
                 continue;

@@ -60,6 +60,13 @@ public sealed class StoragePlannerTests : IDisposable
         Managed = managed,
     };
 
+    private static ManifestGameEntry Elsewhere(string name, OtherLibraryDecision? answer)
+    {
+        var game = Game(name, 1, 1);
+        (game.VirtualPath, game.OtherLibrary) = ($"G:\\Library\\{name}", answer);
+        return game;
+    }
+
     private static string[] Moves(StoragePlan plan) => [.. plan.Moves.Select(move => $"{move.Name}>{move.TargetDriveKey}")];
 
     [Fact]
@@ -74,13 +81,15 @@ public sealed class StoragePlannerTests : IDisposable
         }, paid: true,
             Game("Hot", 1, 10), Game("Cold", 90, 10), Game("Pinned", 90, 10),
             Game("HotStored", 1, 10, "D:"), Game("ColdOnFast", 90, 10, "D:"), Game("HotOnSlow", 2, 10, "E:"),
-            Game("TooBig", 1, 85), Game("LeftAlone", 1, 10, "E:", managed: false), Game("ColdNoRoom", 90, 25));
+            Game("TooBig", 1, 85), Game("LeftAlone", 1, 10, "E:", managed: false), Game("ColdNoRoom", 90, 25),
+            Elsewhere("NotAsked", null), Elsewhere("Answered", OtherLibraryDecision.Manage));
 
         var plan = await planner.PlanAsync(default);
 
         // E: has 40 GB: Cold and ColdOnFast leave 20, too little for ColdNoRoom (25), which goes to D:;
-        // the 70 GB D: keeps after Hot, Pinned and HotOnSlow are too little for TooBig (85).
-        Assert.Equal(["Hot>D:", "Cold>E:", "Pinned>D:", "ColdOnFast>E:", "HotOnSlow>D:", "ColdNoRoom>D:"], Moves(plan));
+        // the 70 GB D: keeps after Hot, Pinned and HotOnSlow are too little for TooBig (85). A game in
+        // another library waits for its own question, even with ConvertExisting on.
+        Assert.Equal(["Hot>D:", "Cold>E:", "Pinned>D:", "ColdOnFast>E:", "HotOnSlow>D:", "ColdNoRoom>D:", "Answered>D:"], Moves(plan));
         Assert.Empty(plan.WaitingAtHome);
     }
 
