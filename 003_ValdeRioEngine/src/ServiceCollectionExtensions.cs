@@ -27,6 +27,7 @@ public static class ServiceCollectionExtensions
         services.AddSingleton<IDriveProfiler, DriveProfiler>();
         services.AddSingleton<ISpaceManager, SpaceManager>();
         services.AddSingleton<IStartupScanService, StartupScanService>();
+        services.AddSingleton<IStoragePlanningService, StoragePlanningService>();
         return services;
     }
 
