@@ -47,15 +47,22 @@ public sealed class BackgroundRunner(
                 lock (_lock) _run = run;
                 try
                 {
-                    // Read after the run is set, so a start or reload from here on ends this one.
-                    if (controller.IsRunning)
+                    try
                     {
-                        await RunAsync(run.Token).ConfigureAwait(false);
+                        // Read after the run is set, so a start or reload from here on ends this one.
+                        if (controller.IsRunning)
+                        {
+                            await RunAsync(run.Token).ConfigureAwait(false);
+                        }
                     }
-                    else
+                    catch (Exception exception) when (!run.IsCancellationRequested)
                     {
-                        await Task.Delay(Timeout.Infinite, run.Token).ConfigureAwait(false);
+                        // Thrown out of here it would stop the whole program with it.
+                        logger.Error(ModuleName, "The engine's background work stopped; starting or reloading the engine tries again.", exception);
                     }
+
+                    // Not running, or the run failed: wait for the next start, stop or reload.
+                    await Task.Delay(Timeout.Infinite, run.Token).ConfigureAwait(false);
                 }
                 catch (OperationCanceledException) when (run.IsCancellationRequested)
                 {

@@ -82,20 +82,19 @@ public sealed class MaintenanceScheduler(
             }
 
             using var both = CancellationTokenSource.CreateLinkedTokenSource(token, cancellationToken);
-            // Counted from the manifest, before and after, so a move that failed is not counted.
-            var before = manifest.Current.Games.ToDictionary(game => game.VirtualPath, game => game.StoredDriveKey);
+            // Counted from the manifest, before and after, so a move that failed is not counted. The
+            // manifest is replaced, never changed in place, so the list read now stays as it is.
+            var before = manifest.Current.Games;
             var plan = await planning.PlanAsync(both.Token).ConfigureAwait(false);
-            if (plan.MovesNeeded > 0)
-            {
-                var result = await planning.ApplyAsync(plan, false, both.Token).ConfigureAwait(false);
-                logger.Info(ModuleName, result.Describe());
-            }
+            // Applied even with no move: applying is also where cold stored games are compressed.
+            await planning.ApplyAsync(plan, false, both.Token).ConfigureAwait(false);
 
             var placed = 0;
             var repacked = 0;
             foreach (var game in manifest.Current.Games.Where(game => game.StoredDriveKey is not null))
             {
-                if (!before.TryGetValue(game.VirtualPath, out var was) || was is null)
+                var was = before.FirstOrDefault(old => old.VirtualPath == game.VirtualPath)?.StoredDriveKey;
+                if (was is null)
                 {
                     placed++;
                 }
