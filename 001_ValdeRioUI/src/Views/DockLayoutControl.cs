@@ -57,7 +57,7 @@ public sealed class DockLayoutControl : FrameworkElement
         }
         if (dock.ShowFastRestoreBadge)
         {
-            yield return "Connected over USB: games come home at full speed.";
+            yield return "Fast restore: the dock is connected over USB.";
         }
         if (dock.HasLastChange)
         {
