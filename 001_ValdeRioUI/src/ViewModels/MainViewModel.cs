@@ -720,7 +720,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
 
     private void AskOtherLibrary(OtherLibraryInstallsDetectedEventArgs args)
     {
-        // A missing dialog counts as Later, which leads to the user being asked again next time.
+        // A missing dialog counts as Ignore, which leads to the user being asked again next time.
         var decision = ConfirmOtherLibraryRequested?.Invoke(args) ?? OtherLibraryDecision.Ignore;
         _ = HandleOtherLibraryDecisionAsync(args, decision);
     }
