@@ -112,10 +112,11 @@ public sealed class SpaceManager(IConfigService config, IHydraManifestService ma
     }
 
     /// <summary>
-    /// Where each managed launcher installs, by drive: its configured folder, or for Steam the home
-    /// library. With no launcher chosen yet, Steam is the one managed, as Settings shows it.
+    /// Where each managed launcher installs, by drive: its configured folder, for Steam else the
+    /// home library, else the drive most of its <paramref name="installs"/> are on. With no
+    /// launcher chosen yet, Steam is the one managed, as Settings shows it.
     /// </summary>
-    private static Dictionary<string, List<string>> LaunchersByDrive(HydraConfig config)
+    public static Dictionary<string, List<string>> LaunchersByDrive(HydraConfig config, IReadOnlyList<(string Platform, string Path)>? installs = null)
     {
         var byDrive = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
         var managed = config.EnabledPlatforms.Length > 0 ? config.EnabledPlatforms : [nameof(GamePlatform.Steam)];
@@ -127,8 +128,17 @@ public sealed class SpaceManager(IConfigService config, IHydraManifestService ma
                 folder = config.SteamLibraryPath;
             }
 
-            var key = DriveRules.NormalizeDriveKey(folder ?? string.Empty);
-            if (key.Length > 0)
+            var key = string.IsNullOrWhiteSpace(folder)
+                ? (installs ?? [])
+                    .Where(install => string.Equals(install.Platform, launcher, StringComparison.OrdinalIgnoreCase))
+                    .Select(install => DriveRules.NormalizeDriveKey(install.Path))
+                    .Where(drive => drive.Length > 0)
+                    .GroupBy(drive => drive, StringComparer.OrdinalIgnoreCase)
+                    .OrderByDescending(onDrive => onDrive.Count())
+                    .Select(onDrive => onDrive.Key)
+                    .FirstOrDefault()
+                : DriveRules.NormalizeDriveKey(folder);
+            if (!string.IsNullOrEmpty(key))
             {
                 (byDrive.TryGetValue(key, out var names) ? names : byDrive[key] = []).Add(InWords(launcher));
             }
@@ -137,8 +147,8 @@ public sealed class SpaceManager(IConfigService config, IHydraManifestService ma
         return byDrive;
     }
 
-    /// <summary>A launcher's <c>GamePlatform</c> name as people read it.</summary>
-    private static string InWords(string launcher) => launcher switch
+    /// <summary>A launcher's <c>GamePlatform</c> name as people read it; an unknown name stays as it is.</summary>
+    public static string InWords(string launcher) => launcher switch
     {
         "EpicGames" => "Epic Games",
         "UbisoftConnect" => "Ubisoft Connect",

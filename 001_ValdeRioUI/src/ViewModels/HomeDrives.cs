@@ -1,5 +1,5 @@
+using ValdeRio.Engine;
 using ValdeRio.Engine.Models;
-using ValdeRio.Licensing;
 
 namespace ValdeRio.UI.ViewModels;
 
@@ -18,52 +18,16 @@ public static class HomeDrives
     /// library, else the drive most of its installs are on (as Settings offers it). With no
     /// launcher chosen yet, Steam is the one managed.
     /// </summary>
-    public static IReadOnlyList<HomeDrive> DeriveFrom(HydraConfig config, IReadOnlyList<(string Platform, string Path)> installs)
-    {
-        var byDrive = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
-        var managed = config.EnabledPlatforms.Length > 0 ? config.EnabledPlatforms : [nameof(GamePlatform.Steam)];
-        foreach (var launcher in managed.Distinct(StringComparer.OrdinalIgnoreCase))
-        {
-            var folder = config.LauncherHomes.GetValueOrDefault(launcher);
-            if (string.IsNullOrWhiteSpace(folder) && string.Equals(launcher, nameof(GamePlatform.Steam), StringComparison.OrdinalIgnoreCase))
-            {
-                folder = config.SteamLibraryPath;
-            }
-
-            var key = string.IsNullOrWhiteSpace(folder)
-                ? installs
-                    .Where(install => string.Equals(install.Platform, launcher, StringComparison.OrdinalIgnoreCase))
-                    .Select(install => DriveRules.NormalizeDriveKey(install.Path))
-                    .Where(drive => drive.Length > 0)
-                    .GroupBy(drive => drive, StringComparer.OrdinalIgnoreCase)
-                    .OrderByDescending(onDrive => onDrive.Count())
-                    .Select(onDrive => onDrive.Key)
-                    .FirstOrDefault()
-                : DriveRules.NormalizeDriveKey(folder);
-            if (!string.IsNullOrEmpty(key))
-            {
-                (byDrive.TryGetValue(key, out var names) ? names : byDrive[key] = []).Add(FriendlyName(launcher));
-            }
-        }
-
-        return byDrive
+    public static IReadOnlyList<HomeDrive> DeriveFrom(HydraConfig config, IReadOnlyList<(string Platform, string Path)> installs) =>
+        SpaceManager.LaunchersByDrive(config, installs)
             .Select(drive => new HomeDrive(drive.Key, string.Join(" and ", drive.Value),
                 config.Drives.Any(target => string.Equals(target.DriveKey, drive.Key, StringComparison.OrdinalIgnoreCase))))
             .ToList();
-    }
 
     /// <summary>The home drives in <paramref name="after"/> that were not home drives in <paramref name="before"/>.</summary>
     public static IReadOnlyList<HomeDrive> Added(IReadOnlyList<HomeDrive> before, IReadOnlyList<HomeDrive> after) =>
         after.Where(drive => !before.Any(known => string.Equals(known.DriveKey, drive.DriveKey, StringComparison.OrdinalIgnoreCase))).ToList();
 
     /// <summary>A launcher's <c>GamePlatform</c> name as people read it; an unknown name stays as it is.</summary>
-    public static string FriendlyName(string launcher) => launcher switch
-    {
-        "EpicGames" => "Epic Games",
-        "UbisoftConnect" => "Ubisoft Connect",
-        "EAApp" => "EA app",
-        "GOGGalaxy" => "GOG Galaxy",
-        "XboxPC" => "Xbox PC",
-        _ => launcher,
-    };
+    public static string FriendlyName(string launcher) => SpaceManager.InWords(launcher);
 }
