@@ -12,6 +12,7 @@ namespace ValdeRio.Engine;
 /// </summary>
 public sealed class StartupScanService(
     IConfigService config,
+    IRuleResolver rules,
     IHydraManifestService manifest,
     IJunctionService links,
     GameMover mover,
@@ -154,6 +155,7 @@ public sealed class StartupScanService(
             next.Placement.OtherLibraries = OtherLibraryPolicy.Manage;
             await config.SaveAsync(next).ConfigureAwait(false);
             await config.LoadAsync().ConfigureAwait(false);
+            rules.Invalidate();
         }
 
         logger.Info(Module, $"{installs.Count} game(s) in other libraries: {(answer == OtherLibraryDecision.Leave ? "left where they are" : "to be stored")}.");

@@ -124,6 +124,21 @@ public sealed class StoragePlannerTests : IDisposable
     }
 
     [Fact]
+    public async Task An_Always_answer_for_another_library_reaches_the_next_plan_without_a_reload()
+    {
+        Room("D:", 100 * GB);
+        var planner = await Start(_ => { }, paid: false, Elsewhere("Bar", null));
+        Assert.Empty((await planner.PlanAsync(default)).Moves);
+
+        var scan = _services!.GetRequiredService<IStartupScanService>();
+        await scan.ApplyOtherLibraryDecisionAsync([new DetectedInstall { Name = "Bar", Path = "G:\\Library\\Bar" }], OtherLibraryDecision.Always);
+        await _services!.GetRequiredService<IHydraManifestService>().ChangeAsync(m => m.Games.Add(Elsewhere("Baz", null)), default);
+
+        var plan = await planner.PlanAsync(default, ["G:\\Library\\Baz"]);
+        Assert.Equal(["Bar>D:", "Baz>D:"], Moves(plan));
+    }
+
+    [Fact]
     public async Task A_played_compressed_game_that_cannot_be_decompressed_is_asked_about_unless_kept()
     {
         var played = Game("Played", 1, 10, "D:");

@@ -1146,6 +1146,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
                 next.ConvertExisting = true;
                 await _configService.SaveAsync(next).ConfigureAwait(false);
                 await _configService.LoadAsync().ConfigureAwait(false);
+                _rules.Invalidate();
                 _logger.Info("Main", "Games found at home are stored without asking from now on (Settings, Advanced, to change).");
             }
             catch (Exception exception)
