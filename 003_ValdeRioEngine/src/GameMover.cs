@@ -322,7 +322,7 @@ public sealed class GameMover(
     }
 
     /// <summary>Read-only files (common in games) would otherwise stop the delete on Windows.</summary>
-    private static void DeleteFolder(string folder)
+    internal static void DeleteFolder(string folder)
     {
         if (!Directory.Exists(folder))
         {

@@ -226,7 +226,18 @@ public sealed class StartupScanService(
             foreach (var orphan in orphans)
             {
                 cancellationToken.ThrowIfCancellationRequested();
-                await Task.Run(() => Directory.Delete(orphan.Path, recursive: true), cancellationToken).ConfigureAwait(false);
+                // A leftover link goes alone, never the folder it points to.
+                await Task.Run(() =>
+                {
+                    if (links.ReadLink(orphan.Path) is null)
+                    {
+                        GameMover.DeleteFolder(orphan.Path);
+                    }
+                    else
+                    {
+                        links.RemoveLink(orphan.Path);
+                    }
+                }, cancellationToken).ConfigureAwait(false);
                 logger.Info(Module, $"Removed the leftover folder {orphan.Path} ({SizeDistribution.Humanize(orphan.Bytes)}).");
             }
         }
@@ -249,8 +260,8 @@ public sealed class StartupScanService(
         {
             foreach (var folder in Directory.EnumerateDirectories(target.Path).Where(folder => !owned.Contains(Normalize(folder))))
             {
-                // Links inside are not followed: their bytes live elsewhere.
-                var files = new DirectoryInfo(folder)
+                // Links, the leftover itself or inside it, are not followed: their bytes live elsewhere.
+                var files = links.ReadLink(folder) is not null ? [] : new DirectoryInfo(folder)
                     .EnumerateFiles("*", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = FileAttributes.ReparsePoint })
                     .ToList();
                 orphans.Add(new OrphanFolder

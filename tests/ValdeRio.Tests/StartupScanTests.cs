@@ -159,6 +159,24 @@ public sealed class StartupScanTests : IDisposable
     }
 
     [Fact]
+    public async Task A_leftover_with_read_only_files_is_purged_and_a_leftover_link_goes_alone_and_counts_nothing()
+    {
+        await SetUpAsync();
+        Directory.CreateDirectory(At("store/Old"));
+        File.WriteAllText(At("store/Old/data.bin"), "12345");
+        File.SetAttributes(At("store/Old/data.bin"), FileAttributes.ReadOnly);
+        Directory.CreateDirectory(At("elsewhere/Game"));
+        File.WriteAllBytes(At("elsewhere/Game/game.bin"), new byte[4096]);
+        Directory.CreateSymbolicLink(At("store/Link"), At("elsewhere/Game"));
+
+        var purged = await Scan.PurgeOrphansAsync(false, default);
+
+        Assert.Equal((2, 5L), (purged.Folders, purged.Bytes));
+        Assert.Empty(Directory.EnumerateFileSystemEntries(At("store")));
+        Assert.Equal(4096, new FileInfo(At("elsewhere/Game/game.bin")).Length);
+    }
+
+    [Fact]
     public async Task Bringing_everything_home_skips_a_game_without_room_and_says_so()
     {
         await SetUpAsync();
