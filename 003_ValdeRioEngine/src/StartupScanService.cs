@@ -16,6 +16,7 @@ public sealed class StartupScanService(
     IHydraManifestService manifest,
     IJunctionService links,
     GameMover mover,
+    IStatusService status,
     IHydraLogger logger) : IStartupScanService
 {
     private const string Module = "Scan";
@@ -188,27 +189,36 @@ public sealed class StartupScanService(
         var stored = manifest.Current.Games.Where(game => game.Status == GameStatus.Stored).Select(game => game.VirtualPath).ToList();
         var returned = 0;
         var problems = new List<string>();
-        foreach (var path in stored)
+        try
         {
-            cancellationToken.ThrowIfCancellationRequested();
-            // Read again each time: every move changes the manifest.
-            if (Find(path) is not { } game)
+            foreach (var (index, path) in stored.Index())
             {
-                continue;
-            }
+                cancellationToken.ThrowIfCancellationRequested();
+                // Read again each time: every move changes the manifest.
+                if (Find(path) is not { } game)
+                {
+                    continue;
+                }
 
-            if (MissingRoom(game) is { } problem)
-            {
-                problems.Add(problem);
+                status.ReportProgress(new ProgressUpdate(true, "Bringing games home", game.Name, 100.0 * index / stored.Count));
+                if (MissingRoom(game) is { } problem)
+                {
+                    problems.Add(problem);
+                }
+                else if (await mover.BringHomeAsync(game, cancellationToken).ConfigureAwait(false))
+                {
+                    returned++;
+                }
+                else
+                {
+                    problems.Add($"{game.Name} could not be brought home");
+                }
             }
-            else if (await mover.BringHomeAsync(game, cancellationToken).ConfigureAwait(false))
-            {
-                returned++;
-            }
-            else
-            {
-                problems.Add($"{game.Name} could not be brought home");
-            }
+        }
+        finally
+        {
+            // Done, failed or cancelled, the bar goes away.
+            status.ReportProgress(new ProgressUpdate(false, "Bringing games home", null, null));
         }
 
         var report = new RevertReport { Total = stored.Count, Returned = returned, Problems = problems };

@@ -80,36 +80,46 @@ public sealed class StoragePlanningService(
         var homeKey = rules.Config.HomeDriveKey;
         int moved = 0, failed = 0;
         var freed = 0L;
-        foreach (var move in plan.Moves)
+        try
         {
-            cancellationToken.ThrowIfCancellationRequested();
-            var game = Find(move.VirtualPath);
-            var target = rules.Targets.FirstOrDefault(target => Same(target.DriveKey, move.TargetDriveKey));
-            var leavesHome = game is not null && game.Status != GameStatus.Stored && Same(move.FromDriveKey, homeKey);
-            var done = false;
-            try
+            foreach (var (index, move) in plan.Moves.Index())
             {
-                done = game is not null && target is not null
-                       && await MoveAsync(game, target, useAdministrator: false, cancellationToken).ConfigureAwait(false);
-            }
-            catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
-            {
-                // A drive unplugged since the plan was made; the other moves still go ahead.
-                logger.Error(Module, $"{move.Name} could not be moved.", exception);
+                cancellationToken.ThrowIfCancellationRequested();
+                status.ReportProgress(new ProgressUpdate(true, "Organizing", move.Name, 100.0 * index / plan.Moves.Count));
+                var game = Find(move.VirtualPath);
+                var target = rules.Targets.FirstOrDefault(target => Same(target.DriveKey, move.TargetDriveKey));
+                var leavesHome = game is not null && game.Status != GameStatus.Stored && Same(move.FromDriveKey, homeKey);
+                var done = false;
+                try
+                {
+                    done = game is not null && target is not null
+                           && await MoveAsync(game, target, useAdministrator: false, cancellationToken).ConfigureAwait(false);
+                }
+                catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+                {
+                    // A drive unplugged since the plan was made; the other moves still go ahead.
+                    logger.Error(Module, $"{move.Name} could not be moved.", exception);
+                }
+
+                if (done)
+                {
+                    moved++;
+                    freed += leavesHome ? move.Bytes : 0;
+                }
+                else
+                {
+                    failed++;
+                }
             }
 
-            if (done)
-            {
-                moved++;
-                freed += leavesHome ? move.Bytes : 0;
-            }
-            else
-            {
-                failed++;
-            }
+            await CompressColdAsync(cancellationToken).ConfigureAwait(false);
+        }
+        finally
+        {
+            // Done, failed or cancelled, the bar goes away.
+            status.ReportProgress(new ProgressUpdate(false, "Organizing", null, null));
         }
 
-        await CompressColdAsync(cancellationToken).ConfigureAwait(false);
         var result = new ApplyResult { Moved = moved, Failed = failed, BytesFreed = freed };
         logger.Info(Module, result.Describe());
         if (requestedByUser && failed > 0)

@@ -177,6 +177,24 @@ public sealed class StartupScanTests : IDisposable
     }
 
     [Fact]
+    public async Task Bringing_everything_home_shows_each_game_in_the_progress_bar_then_hides_it()
+    {
+        await SetUpAsync();
+        Install("home", "10", "Foo");
+        Install("home", "20", "Bar");
+        await Scan.ScanAsync(default);
+        await StoreAsync("Foo");
+        await StoreAsync("Bar");
+        var updates = new List<ProgressUpdate>();
+        _services.GetRequiredService<IStatusService>().ProgressChanged += (_, update) => updates.Add(update);
+
+        await Scan.RevertAllAsync(default);
+
+        Assert.Equal([(true, 0.0), (true, 50.0), (false, null)], updates.Select(update => (update.IsActive, update.Percent)));
+        Assert.Equal(["Bar", "Foo"], updates.Take(2).Select(update => update.Detail).Order());
+    }
+
+    [Fact]
     public async Task Bringing_everything_home_skips_a_game_without_room_and_says_so()
     {
         await SetUpAsync();
