@@ -128,8 +128,8 @@ public partial class PlatformSelectionWindow : Window
         // nothing is ever opened modally on top of a modal window.
         Dispatcher.BeginInvoke(new Action(() =>
         {
-            // Any failure opening the wizard is dropped so it cannot take down the dispatcher loop
-            // after this window is gone.
+            // Any failure opening the wizard is shown rather than thrown, so it cannot take down the
+            // dispatcher loop after this window is gone.
             try
             {
                 var wizard = _windows.CreateOnboarding();
@@ -137,8 +137,13 @@ public partial class PlatformSelectionWindow : Window
                 wizard.StartAtDrives();
                 wizard.ShowDialog();
             }
-            catch (Exception)
+            catch (Exception exception)
             {
+                MessageBox.Show(
+                    exception.ToString(),
+                    "ValdeRio could not open Setup",
+                    MessageBoxButton.OK,
+                    MessageBoxImage.Error);
             }
         }));
     }

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace ValdeRio.Tests;
 
-/// <summary>Setup over the engine's own services, two Steam libraries in a temp folder and two drives besides home.</summary>
+/// <summary>Setup and Settings over the engine's own services, two Steam libraries in a temp folder and two drives besides home.</summary>
 public sealed class OnboardingTests : IDisposable
 {
     private static readonly TestSigner Signer = new();
@@ -28,27 +28,43 @@ public sealed class OnboardingTests : IDisposable
 
     public void Dispose() => Directory.Delete(_root, recursive: true);
 
-    private async Task<OnboardingViewModel> WizardAsync(bool paid = false, string? picked = null)
+    /// <summary>Setup or Settings as the program builds them; an unconfigured copy finds a config file it cannot read.</summary>
+    private async Task<T> OpenAsync<T>(bool paid = false, string? picked = null, bool configured = true) where T : notnull
     {
         var store = new MemoryLicenseStore { Token = paid ? Signer.Sign() : null };
+        var server = StubHandler.Answering(500, "").Client();
+        var license = new LicenseManager(store, new FixedHardware(), server, Signer.Verifier);
         var services = new ServiceCollection()
             .AddValdeRioEngine(ConfigPath, Path.Combine(_root, "log.txt"), Path.Combine(_root, "manifest.json"))
-            .AddSingleton<ILicenseService>(new LicenseService(new LicenseManager(store, new FixedHardware(), StubHandler.Answering(500, "").Client(), Signer.Verifier)))
+            .AddValdeRioPlatforms()
+            .AddSingleton<ILicenseManager>(license)
+            .AddSingleton<ILicenseServerClient>(server)
+            .AddSingleton<ILicenseService>(new LicenseService(license))
             .AddSingleton<IEngineController>(_engine)
             .AddSingleton<IFolderPickerService>(new Picker(picked))
             .AddSingleton<IDriveProfiler>(new Profiler(DriveRules.NormalizeDriveKey(_root)))
+            .AddSingleton<IStartupRegistration>(new NoStartup())
             .AddTransient<OnboardingViewModel>()
+            .AddTransient<SettingsViewModel>()
             .BuildServiceProvider();
         var config = services.GetRequiredService<IConfigService>();
-        await config.SaveAsync(new HydraConfig { EnabledPlatforms = ["Steam"], SteamLibraries = [Lib1, Lib2] });
-        await config.LoadAsync();
-        return services.GetRequiredService<OnboardingViewModel>();
+        if (configured)
+        {
+            await config.SaveAsync(new HydraConfig { EnabledPlatforms = ["Steam"], SteamLibraries = [Lib1, Lib2] });
+            await config.LoadAsync();
+        }
+        else
+        {
+            File.WriteAllText(ConfigPath, "{ not json");
+        }
+
+        return services.GetRequiredService<T>();
     }
 
     [Fact]
     public async Task Finishing_writes_the_answers_and_starts_the_engine()
     {
-        var wizard = await WizardAsync(picked: Path.Combine(Lib2, "steamapps"));
+        var wizard = await OpenAsync<OnboardingViewModel>(picked: Path.Combine(Lib2, "steamapps"));
         var steam = Assert.Single(wizard.Launchers);
         Assert.Equal(Lib1, steam.Home?.Path);
         steam.AddFolderCommand!.Execute(null);
@@ -82,7 +98,7 @@ public sealed class OnboardingTests : IDisposable
     [Fact]
     public async Task Cancelling_writes_nothing()
     {
-        var wizard = await WizardAsync();
+        var wizard = await OpenAsync<OnboardingViewModel>();
         var before = File.ReadAllText(ConfigPath);
         bool? completed = null;
         wizard.CloseRequested += (_, result) => completed = result;
@@ -101,7 +117,7 @@ public sealed class OnboardingTests : IDisposable
     [InlineData(true, 2)]
     public async Task The_free_plan_keeps_one_extra_drive(bool paid, int kept)
     {
-        var wizard = await WizardAsync(paid);
+        var wizard = await OpenAsync<OnboardingViewModel>(paid);
         wizard.StartAtDrives();
         Assert.True(wizard.IsAtDrives);
         Assert.True(wizard.CanSkip);
@@ -114,6 +130,27 @@ public sealed class OnboardingTests : IDisposable
         Assert.Equal(!paid, wizard.StatusMessage.Contains("free plan"));
         Assert.True(wizard.CanContinue);
         Assert.False(wizard.CanSkip);
+    }
+
+    [Fact]
+    public async Task Settings_detect_keeps_a_home_picked_but_not_saved()
+    {
+        var settings = await OpenAsync<SettingsViewModel>();
+        Assert.Single(settings.LauncherHomes).Path = Lib2;
+
+        settings.DetectLibrariesCommand.Execute(null);
+
+        Assert.Equal("Every Steam library is already listed.", settings.StatusMessage);
+        Assert.Equal(Lib2, Assert.Single(settings.LauncherHomes).Path);
+    }
+
+    [Fact]
+    public async Task Settings_open_on_defaults_when_the_config_file_cannot_be_read()
+    {
+        var settings = await OpenAsync<SettingsViewModel>(configured: false);
+
+        Assert.Equal(HydraConfig.CreateDefault().DriveRules.MinimumFreeGB, settings.MinimumFreeGB);
+        Assert.Equal(nameof(GamePlatform.Steam), Assert.Single(settings.LauncherHomes).Launcher);
     }
 
     private sealed class Picker(string? folder) : IFolderPickerService
@@ -132,6 +169,12 @@ public sealed class OnboardingTests : IDisposable
         ];
 
         public DriveKind Classify(string driveKey) => DriveKind.Unknown;
+    }
+
+    private sealed class NoStartup : IStartupRegistration
+    {
+        public bool IsEnabled => false;
+        public void SetEnabled(bool enabled) { }
     }
 
     private sealed class RecordingEngine : IEngineController

@@ -168,14 +168,15 @@ public sealed class LauncherHomeRow : ObservableObject
 	public void Offer(string path)
 	{
 		// Windows paths ignore case, so "D:\Games" and "d:\games" count as one option and the list
-		// never shows both.
-		if (!Options.Any(known => string.Equals(known, path, StringComparison.OrdinalIgnoreCase)))
+		// never shows both; a folder already listed is selected as it is listed.
+		var listed = Options.FirstOrDefault(known => string.Equals(known, path, StringComparison.OrdinalIgnoreCase));
+		if (listed is null)
 		{
-			Options.Add(path);
+			Options.Add(listed = path);
 		}
 
 		// Path is set even when the folder was already listed, so choosing a known folder through
 		// the dialog still selects it and may raise HomeChanged.
-		Path = path;
+		Path = listed;
 	}
 }

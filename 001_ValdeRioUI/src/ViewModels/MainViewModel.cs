@@ -187,9 +187,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
             // marks the preview done either way.
             BuildPreviewAsync();
         }
-        // Lambda subscription: it is never removed in Dispose, so the controller keeps this
-        // instance alive.
-        _controller.ConfigurationReloaded += (_, _) => Invoke(RefreshTank);
+        _controller.ConfigurationReloaded += OnConfigurationReloaded;
 
         AppendLine($"Config file: {_configService.ConfigFilePath}");
         AppendLine($"Log file:    {_logger.LogFilePath}");
@@ -812,6 +810,8 @@ public sealed class MainViewModel : ObservableObject, IDisposable
         // 150 ms tick.
         _pendingLines.Enqueue(entry.ToDisplayLine());
     }
+
+    private void OnConfigurationReloaded(object? sender, EventArgs args) => Invoke(RefreshTank);
 
     private void OnEngineStateChanged(object? sender, EngineStateChangedEventArgs args)
     {
@@ -1750,6 +1750,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
         // Each handler removed so the services stop holding this instance once the window closes.
         _logger.EntryLogged -= OnEntryLogged;
         _controller.StateChanged -= OnEngineStateChanged;
+        _controller.ConfigurationReloaded -= OnConfigurationReloaded;
         _status.StatusChanged -= OnStatusChanged;
         _status.ProgressChanged -= OnProgressChanged;
         _status.ErrorReported -= OnErrorReported;

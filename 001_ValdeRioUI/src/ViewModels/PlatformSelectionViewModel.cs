@@ -177,10 +177,10 @@ private async Task ContinueAsync()
             && !confirm(summary))
         {
             // Put the boxes back, so the screen still shows what is true.
-            foreach (var option in Platforms)
+            foreach (var option in Platforms.OrderBy(option => previouslyBuilt.Contains(option.Platform)))
             {
-                // Restores the boxes to the earlier built set. Setting IsEnabled raises
-                // OnPlatformToggled, which only re-checks ContinueCommand when a box is unticked.
+                // Restores the boxes to the earlier built set, unticking before ticking, so the
+                // free plan's one-launcher rule in OnPlatformToggled never unticks a restored box.
                 option.IsEnabled = previouslyBuilt.Contains(option.Platform);
             }
 
@@ -421,7 +421,7 @@ private HashSet<GamePlatform> CurrentlyEnabled()
     {
         // Unparseable names are silently dropped, not treated as errors.
         return _configService.Current.EnabledPlatforms
-            .Select(static entry => Enum.TryParse<GamePlatform>(entry, out var platform)
+            .Select(static entry => Enum.TryParse<GamePlatform>(entry, ignoreCase: true, out var platform)
                 ? (GamePlatform?)platform
                 : null)
             .Where(static platform => platform.HasValue)

@@ -549,8 +549,8 @@ public sealed class SettingsViewModel : ObservableObject
     {
         get
         {
-            var names = _working.EnabledPlatforms
-                .Select(entry => Enum.TryParse<GamePlatform>(entry, out var platform) && _adapters.IsBuilt(platform)
+            var names = (_working.EnabledPlatforms ?? Array.Empty<string>())
+                .Select(entry => Enum.TryParse<GamePlatform>(entry, ignoreCase: true, out var platform) && _adapters.IsBuilt(platform)
                     ? DisplayName(platform)
                     : null)
                 .Where(name => name is not null)
@@ -962,6 +962,9 @@ public sealed class SettingsViewModel : ObservableObject
     /// </summary>
     private void LoadLauncherHomes(IReadOnlyList<string>? extraSteamLibraries = null)
     {
+        // A home picked on screen but not yet saved survives a rebuild such as Detect's.
+        var onScreen = LauncherHomes.ToDictionary(row => row.Launcher, row => row.Path, StringComparer.OrdinalIgnoreCase);
+
         // Handlers are detached before the rows are dropped, so discarded rows cannot keep
         // refilling the drive table.
         foreach (var stale in LauncherHomes) stale.HomeChanged -= OnLauncherHomeChanged;
@@ -978,10 +981,12 @@ public sealed class SettingsViewModel : ObservableObject
                 ? Libraries.Concat(extraSteamLibraries ?? []).Distinct(StringComparer.OrdinalIgnoreCase).ToList()
                 : InstallFoldersOf(platform);
 
-            // A non-blank configured home always wins. Otherwise Steam falls back to the library
-            // loaded from the configuration, and any other launcher falls back to its most-used
-            // install folder, or to empty when none is known.
-            var chosen = _working.LauncherHomes.TryGetValue(launcher, out var configured) && !string.IsNullOrWhiteSpace(configured)
+            // A non-blank home on screen wins, then a non-blank configured one. Otherwise Steam falls
+            // back to the library loaded from the configuration, and any other launcher falls back
+            // to its most-used install folder, or to empty when none is known.
+            var chosen = onScreen.TryGetValue(launcher, out var picked) && !string.IsNullOrWhiteSpace(picked)
+                ? picked
+                : _working.LauncherHomes.TryGetValue(launcher, out var configured) && !string.IsNullOrWhiteSpace(configured)
                 ? configured
                 // A launcher with no configured home: Steam keeps the library loaded from the
                 // configuration, any other launcher takes the folder most of its games are in.
@@ -1100,6 +1105,7 @@ public sealed class SettingsViewModel : ObservableObject
             }
 
             LoadLauncherHomes();
+            LoadDrives();
 
             StatusMessage = added == 0
                 ? "Every Steam library is already listed."
@@ -1135,13 +1141,17 @@ public sealed class SettingsViewModel : ObservableObject
         try
         {
             // When nothing is loaded yet, Current throws InvalidOperationException. Only that case
-            // falls through to loading from disk; any other failure opens the dialog on defaults.
-            return _configService.Current.Clone();
-        }
-        catch (InvalidOperationException)
-        {
-            // This is a synchronous wait on a load, run during construction.
-            return _configService.LoadAsync().GetAwaiter().GetResult().Clone();
+            // falls through to loading from disk; any other failure, that load's included, opens
+            // the dialog on defaults.
+            try
+            {
+                return _configService.Current.Clone();
+            }
+            catch (InvalidOperationException)
+            {
+                // This is a synchronous wait on a load, run during construction.
+                return _configService.LoadAsync().GetAwaiter().GetResult().Clone();
+            }
         }
         catch (Exception ex)
         {

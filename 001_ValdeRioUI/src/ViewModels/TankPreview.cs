@@ -169,7 +169,7 @@ public static class TankPreview
                 TotalBytes: probe.TotalSize,
                 IsHome: isHome,
                 Kind: kind,
-                Benchmarked: true,
+                Benchmarked: false,
                 Notes: string.Empty);
         }
         catch (Exception)
