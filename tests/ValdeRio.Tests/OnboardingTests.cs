@@ -145,12 +145,14 @@ public sealed class OnboardingTests : IDisposable
     }
 
     [Fact]
-    public async Task Settings_open_on_defaults_when_the_config_file_cannot_be_read()
+    public async Task Setup_and_Settings_open_on_defaults_when_the_config_file_cannot_be_read()
     {
         var settings = await OpenAsync<SettingsViewModel>(configured: false);
+        var wizard = await OpenAsync<OnboardingViewModel>(configured: false);
 
         Assert.Equal(HydraConfig.CreateDefault().DriveRules.MinimumFreeGB, settings.MinimumFreeGB);
         Assert.Equal(nameof(GamePlatform.Steam), Assert.Single(settings.LauncherHomes).Launcher);
+        Assert.Equal(nameof(GamePlatform.Steam), Assert.Single(wizard.Launchers).Launcher);
     }
 
     private sealed class Picker(string? folder) : IFolderPickerService

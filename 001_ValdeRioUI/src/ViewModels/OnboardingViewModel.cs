@@ -467,16 +467,19 @@ public sealed class OnboardingViewModel : ObservableObject
         Recompute();
     }
 
-    /// <summary>Works on a copy, so Cancel writes nothing.</summary>
+    /// <summary>Works on a copy, so Cancel writes nothing; a file that cannot be loaded gives defaults.</summary>
     private HydraConfig LoadWorkingCopy()
     {
         try
         {
-            return _configService.Current.Clone();
-        }
-        catch (InvalidOperationException)
-        {
-            return _configService.LoadAsync().GetAwaiter().GetResult().Clone();
+            try
+            {
+                return _configService.Current.Clone();
+            }
+            catch (InvalidOperationException)
+            {
+                return _configService.LoadAsync().GetAwaiter().GetResult().Clone();
+            }
         }
         catch (Exception ex)
         {
