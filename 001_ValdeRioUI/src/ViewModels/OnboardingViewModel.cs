@@ -285,7 +285,7 @@ public sealed class OnboardingViewModel : ObservableObject
 
         // Every volume not picked is excluded, the system drive included, as Settings does.
         var chosenKeys = chosen.Select(drive => drive.DriveKey).ToHashSet(StringComparer.OrdinalIgnoreCase);
-        _working.DriveRules.ExcludeDrives = ListAllDriveKeys()
+        _working.DriveRules.ExcludeDrives = SettingsViewModel.ListAllDriveKeys()
             .Where(key => !chosenKeys.Contains(key))
             .ToArray();
     }
@@ -485,23 +485,6 @@ public sealed class OnboardingViewModel : ObservableObject
         {
             _logger.Error(ModuleName, "Could not read the configuration; starting from defaults instead.", ex);
             return HydraConfig.CreateDefault();
-        }
-    }
-
-    /// <summary>The keys of every volume the system knows about, for the drives left out.</summary>
-    private static IEnumerable<string> ListAllDriveKeys()
-    {
-        try
-        {
-            return DriveInfo.GetDrives()
-                .Select(drive => DriveRules.NormalizeDriveKey(drive.Name))
-                .Where(key => key.Length > 0)
-                .Distinct(StringComparer.OrdinalIgnoreCase)
-                .ToArray();
-        }
-        catch
-        {
-            return Array.Empty<string>();
         }
     }
 }

@@ -1274,7 +1274,7 @@ public sealed class SettingsViewModel : ObservableObject
     /// lets a drive ValdeRio never examined (a USB stick, a network drive) keep its explicit
     /// rule across a save instead of quietly becoming eligible while this window is still open.
     /// </summary>
-    private static IEnumerable<string> ListAllDriveKeys()
+    internal static IEnumerable<string> ListAllDriveKeys()
     {
         try
         {
