@@ -6,7 +6,7 @@ namespace ValdeRio.Licensing;
 /// <summary>
 /// Everything the UI asks when it wants to lock or unlock a piece of the app. Nothing in ValdeRio
 /// reads a flag or a settings file to decide what the user may do — it asks this, and the answer
-/// comes from a licence whose signature this build can check (H-A-03). Kept implementation-free:
+/// comes from a licence whose signature this build can check. Kept implementation-free:
 /// no network half, no constructor requirements, so it sits easily behind a fake.
 /// </summary>
 public interface ILicenseManager

@@ -3,7 +3,7 @@ namespace ValdeRio.Licensing;
 /// <summary>
 /// Persists the licence token between runs. The concrete store encrypts the blob at rest
 /// (DPAPI, current user, entropy-wrapped) so a copied licence file is useless without the
-/// account — and, because the token embeds the hardware ID, useless off-machine too (H-A-03).
+/// account — and, because the token embeds the hardware ID, useless off-machine too.
 ///
 /// Load failures are swallowed by the implementation and reported as <c>null</c>: a corrupt or
 /// foreign blob must degrade to "unlicensed", never crash the app.

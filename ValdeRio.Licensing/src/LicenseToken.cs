@@ -7,7 +7,7 @@ namespace ValdeRio.Licensing;
 
 /// <summary>
 /// The payload the license server signs over, and the signature that sits next to it inside the
-/// blob ValdeRio stores on disk. Backs H-A-03.
+/// blob ValdeRio stores on disk.
 ///
 /// The blob is machine-bound by design: a licence is tied to the hardware GUID the server saw at
 /// activation. Copying another machine's licence file here is useless — the payload carries that

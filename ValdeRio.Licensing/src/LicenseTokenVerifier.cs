@@ -21,7 +21,7 @@ public sealed class LicenseTokenVerifier
     /// <summary>
     /// True only if the signature is present, well-formed Base64, and was made over this exact
     /// payload by the matching private key. Any tampered field — tier, expiry, hardware ID —
-    /// changes the canonical bytes and fails here (H-A-03).
+    /// changes the canonical bytes and fails here.
     /// </summary>
     public bool Verify(LicenseToken token)
     {

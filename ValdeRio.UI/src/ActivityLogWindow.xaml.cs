@@ -3,7 +3,7 @@ namespace ValdeRio.UI;
 using ValdeRio.UI.ViewModels;
 
 /// <summary>
-/// What ValdeRio has done in this session (#19).
+/// What ValdeRio has done in this session.
 /// </summary>
 public partial class ActivityLogWindow : System.Windows.Window
 {
@@ -16,7 +16,7 @@ public partial class ActivityLogWindow : System.Windows.Window
         // moved.
         DataContext = viewModel;
 
-        // The newest account is the one someone opened this to read (#28). A session full of them
+        // The newest account is the one someone opened this to read. A session full of them
         // would otherwise open at the top and make them hunt for it.
         Loaded += (_, _) => LogBox.ScrollToEnd();
     }

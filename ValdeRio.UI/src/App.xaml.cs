@@ -7,7 +7,7 @@ using System.Windows;
 /// </summary>
 public partial class App : System.Windows.Application
 {
-    /// <summary>The container, for code outside the XAML's own DI (I6).</summary>
+    /// <summary>The container, for code outside the XAML's own DI.</summary>
     public System.IServiceProvider Services { get; set; } = null!;
 
     public App()
@@ -16,7 +16,7 @@ public partial class App : System.Windows.Application
         DispatcherUnhandledException += OnDispatcherUnhandledException;
     }
 
-    // Reached when a crash would otherwise close the application silently (#41): the error is shown
+    // Reached when a crash would otherwise close the application silently: the error is shown
     // and the application keeps running.
     private void OnDispatcherUnhandledException(object sender, System.Windows.Threading.DispatcherUnhandledExceptionEventArgs e)
     {

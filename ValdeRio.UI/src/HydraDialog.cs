@@ -45,7 +45,7 @@ public partial class HydraDialog : System.Windows.Window
         foreach (DialogChoice choice in choices)
         {
             // Every button gets the dialog's own size, so a three-word choice doesn't wrap, and the
-            // primary one reads heavier than the rest without growing (#16).
+            // primary one reads heavier than the rest without growing.
             System.Windows.Controls.Button button = new()
             {
                 Content = choice.Label,
