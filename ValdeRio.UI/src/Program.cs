@@ -68,33 +68,33 @@ public static class Program
             return 0;
         }
 
-        var host = Host.CreateApplicationBuilder(args);
+        var builder = Host.CreateApplicationBuilder(args);
         // Default console and debug logging are dropped. The app logs through IHydraLogger to its
         // own file.
-        host.Logging.ClearProviders();
-        ConfigureServices(host.Services, startup);
+        builder.Logging.ClearProviders();
+        ConfigureServices(builder.Services, startup);
 
-        using var app_host = host.Build();
+        using var host = builder.Build();
 
         // The uninstall half has nothing to show, so it runs without a window.
         if (startup.UninstallRequested)
         {
             // The uninstall path loads state without starting hosted services, so no background
             // work competes with the cleanup.
-            PreloadState(app_host.Services);
-            return UninstallFlow.Run(app_host.Services);
+            PreloadState(host.Services);
+            return UninstallFlow.Run(host.Services);
         }
 
-        app_host.Start();
-        PreloadState(app_host.Services);
-        HydraDockSetup.StartWatching(app_host.Services);
+        host.Start();
+        PreloadState(host.Services);
+        HydraDockSetup.StartWatching(host.Services);
 
-        var app = new App { Services = app_host.Services };
-        var window = app_host.Services.GetRequiredService<MainWindow>();
+        var app = new App { Services = host.Services };
+        var window = host.Services.GetRequiredService<MainWindow>();
 
         // Signals arrive on a listener thread, so both actions are marshalled onto the window's
         // dispatcher.
-        instance.StartShowListener(
+        instance.StartSignalListener(
             onShow: () => window.Dispatcher.BeginInvoke(window.ShowFromTray),
             onExit: () => window.Dispatcher.BeginInvoke(window.ExitFromSignal));
 
@@ -104,7 +104,7 @@ public static class Program
         HydraConfig? current = null;
         // If the config service cannot be resolved, current stays null and the engine is not
         // started.
-        try { current = app_host.Services.GetRequiredService<IConfigService>().Current; }
+        try { current = host.Services.GetRequiredService<IConfigService>().Current; }
         catch (InvalidOperationException) { }
 
         app.ShutdownMode = ShutdownMode.OnExplicitShutdown;
@@ -112,21 +112,21 @@ public static class Program
         // The engine starts only after setup is finished, so nothing is moved before drives have
         // been chosen.
         if (current?.SetupCompleted == true)
-            app_host.Services.GetRequiredService<IEngineController>().RequestStart();
+            host.Services.GetRequiredService<IEngineController>().RequestStart();
 
         if (startup.Headless)
         {
-            app_host.Services.GetRequiredService<IHydraLogger>()
+            host.Services.GetRequiredService<IHydraLogger>()
                 .Info("Startup", "Started in the tray; no window shown.");
             window.StartInTray();
             // The host is stopped with a 10-second limit after the message loop ends, whichever
             // way the app exits.
             try { return app.Run(); }
-            finally { app_host.StopAsync(TimeSpan.FromSeconds(10)).GetAwaiter().GetResult(); }
+            finally { host.StopAsync(TimeSpan.FromSeconds(10)).GetAwaiter().GetResult(); }
         }
 
         try { return app.Run(window); }
-        finally { app_host.StopAsync(TimeSpan.FromSeconds(10)).GetAwaiter().GetResult(); }
+        finally { host.StopAsync(TimeSpan.FromSeconds(10)).GetAwaiter().GetResult(); }
     }
 
     /// <summary>

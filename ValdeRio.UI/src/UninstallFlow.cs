@@ -94,8 +94,8 @@ public static class UninstallFlow
         var freeBytes = capacity.HomeFreeBytes;
         var fits = freeBytes >= neededBytes;
 
-        var headline = "Uninstall ValdeRio";
-        var label = storedGames.Count == 1
+        var caption = "Uninstall ValdeRio";
+        var headline = storedGames.Count == 1
             ? storedGames[0].Name + " is stored on another drive."
             : $"{storedGames.Count} games are stored on your other drives.";
         var detail = "The junctions ValdeRio left keep working without it: your launchers and games " +
@@ -110,7 +110,7 @@ public static class UninstallFlow
             ? $"Bringing everything home needs {SizeDistribution.Humanize(neededBytes)} on {homeName}; {SizeDistribution.Humanize(freeBytes)} is free."
             : $"Bringing everything home needs {SizeDistribution.Humanize(neededBytes)} on {homeName}, but only {SizeDistribution.Humanize(freeBytes)} is free. Some games would stay stored.";
 
-        var choice = HydraDialog.Ask(null, headline, label, detail, lines, footnote,
+        var choice = HydraDialog.Ask(null, caption, headline, detail, lines, footnote,
             new DialogChoice("Bring them home", "home", true, "Copy every stored game back to its own drive, then uninstall."),
             new DialogChoice("Leave them stored", "leave", false, "Uninstall now. The games keep running from where they are."),
             new DialogChoice("Keep ValdeRio", "cancel", false, "Stop the uninstall.")) as string;
@@ -200,14 +200,14 @@ public static class UninstallFlow
         var cause = failure is not null
             ? failure.Message
             : window.Token.IsCancellationRequested ? "you stopped it" : report?.Describe() ?? "some games could not be copied back";
-        var headlineIncomplete = "Not everything came home";
-        var labelIncomplete = stillStored == 1
+        var captionIncomplete = "Not everything came home";
+        var headlineIncomplete = stillStored == 1
             ? "One game is still stored on another drive."
             : $"{stillStored} games are still stored on other drives.";
         // Capitalises the first letter of the cause to start a sentence; this assumes the cause
         // has at least two characters.
         var question = $"{char.ToUpperInvariant(cause[0])}{cause[1..]}. They keep working from where they are. Uninstall anyway, or keep ValdeRio and try again later?";
-        if (!HydraDialog.Confirm(null, headlineIncomplete, labelIncomplete, question,
+        if (!HydraDialog.Confirm(null, captionIncomplete, headlineIncomplete, question,
                 "Uninstall anyway", "Keep ValdeRio"))
         {
             return Cancelled;

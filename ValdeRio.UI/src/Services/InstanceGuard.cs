@@ -81,7 +81,7 @@ public sealed class InstanceGuard : IDisposable
     }
 
     /// <summary>Answers the show and exit signals on a background thread.</summary>
-    public void StartShowListener(Action onShow, Action onExit)
+    public void StartSignalListener(Action onShow, Action onExit)
     {
         _listener = new Thread(() =>
         {

@@ -192,13 +192,13 @@ public sealed class DockViewModel : ObservableObject, IDisposable
         }
 
         // When several drives are inserted in one batch, only the last one is described.
-        var occupied = changes
+        var inserted = changes
             .LastOrDefault(change => change.Kind == DockChangeKind.DriveInserted);
-        var drive = occupied?.Drive;
+        var drive = inserted?.Drive;
         if (drive is not null)
         {
             // BayIndex is zero-based, so bay index 0 is shown to the user as "bay 1".
-            return $"{drive.Model} went into bay {occupied!.BayIndex + 1} of the {Kind(occupied.Block?.BlockId, current)}.";
+            return $"{drive.Model} went into bay {inserted!.BayIndex + 1} of the {Kind(inserted.Block?.BlockId, current)}.";
         }
 
         var removed = changes.LastOrDefault(change => change.Kind == DockChangeKind.DriveRemoved);

@@ -66,13 +66,13 @@ public sealed class DriveOption : ObservableObject
 		{
 			// A blank or whitespace label adds nothing, so the line never ends in empty brackets.
 			var note = string.IsNullOrWhiteSpace(Profile.Label) ? string.Empty : $"  ({Profile.Label})";
-			var pick = Profile.IsSystemDrive ? "  -  Windows drive" : string.Empty;
+			var systemNote = Profile.IsSystemDrive ? "  -  Windows drive" : string.Empty;
 			var usb  = IsUsb ? "  -  unplugging it makes its games unavailable" : string.Empty;
 			// HomeFor is named twice so the reader knows which launcher would lose the room.
 			var home = IsLauncherHome ? $"  -  {HomeFor} installs here, so storing games on it takes room {HomeFor} needs" : string.Empty;
 			// For example, an SSD with a label and no notes reads as its kind, then "X free of Y",
 			// then the label in brackets.
-			return $"{KindLabel}  -  {SizeDistribution.Humanize(Profile.FreeBytes)} free of {SizeDistribution.Humanize(Profile.TotalBytes)}{note}{pick}{usb}{home}";
+			return $"{KindLabel}  -  {SizeDistribution.Humanize(Profile.FreeBytes)} free of {SizeDistribution.Humanize(Profile.TotalBytes)}{note}{systemNote}{usb}{home}";
 		}
 	}
 }

@@ -1282,7 +1282,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
         RefreshOrphansLater(force: true);
     }
 
-    public string LargestBlockCaption
+    public string HomeCaption
     {
         get => _homeCaption;
         private set => SetProperty(ref _homeCaption, value);
@@ -1304,10 +1304,9 @@ public sealed class MainViewModel : ObservableObject, IDisposable
 
             // Before setup the preview stands in for the tank; nothing in it
             // moves a game.
-            TankPreview.Result? preview;
             // The preview is used only before setup and only if it was built; otherwise the live
             // tank is drawn, even if it is empty.
-            if (!config.SetupCompleted && (preview = _preview) is not null)
+            if (!config.SetupCompleted && _preview is { } preview)
             {
                 Tank = TankSnapshotBuilder.Build(
                     preview.Config,
@@ -1316,7 +1315,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
                     key => _profiler.Classify(key),
                     null);
                 TankMove = null;
-                LargestBlockCaption = $"A preview: {preview.GameCount} games in {preview.LibraryCount} Steam librar{(preview.LibraryCount == 1 ? "y" : "ies")}, laid out the way Setup would. Nothing has moved.";
+                HomeCaption = $"A preview: {preview.GameCount} games in {preview.LibraryCount} Steam librar{(preview.LibraryCount == 1 ? "y" : "ies")}, laid out the way Setup would. Nothing has moved.";
             }
             else
             {
@@ -1329,7 +1328,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
                 _orphans);
             TankMove = _status.CurrentMove;
 
-            LargestBlockCaption = capacity.Home == null
+            HomeCaption = capacity.Home == null
                 ? "Run Setup to pick your home library and the drives to include."
                 : capacity.DescribeHome();
             }

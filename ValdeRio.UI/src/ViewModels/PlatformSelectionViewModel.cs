@@ -162,7 +162,7 @@ private async Task ContinueAsync()
     {
         // The summary is built only when a handler is attached. With no handler the change goes
         // ahead without a prompt.
-        var removingIsAMove = ConfirmChangeRequested is not null
+        var changeSummary = ConfirmChangeRequested is not null
             ? new PlatformChangeSummary(
                 removed.Select(DisplayNameOf).ToList(),
                 added.Select(DisplayNameOf).ToList(),
@@ -172,7 +172,7 @@ private async Task ContinueAsync()
 
         // A cancelled prompt returns before _isBusy is set, so nothing has been scanned, saved or
         // moved. The user is asked only when the summary's MovesAnything is true.
-        if (removingIsAMove is { MovesAnything: true } summary
+        if (changeSummary is { MovesAnything: true } summary
             && ConfirmChangeRequested is { } confirm
             && !confirm(summary))
         {

@@ -63,10 +63,10 @@ public static class TankPreview
         var drives = new List<DriveCapacity>();
         // The home drive is listed first and keeps nothing in reserve, since games are moved off
         // it rather than onto it.
-        var home0 = Describe(homeKey, isHome: true, reserve: 0L, profiles, profiler);
-        if (home0 is not null)
+        var homeDrive = Describe(homeKey, isHome: true, reserve: 0L, profiles, profiler);
+        if (homeDrive is not null)
         {
-            drives.Add(home0);
+            drives.Add(homeDrive);
         }
 
         foreach (var drive in config.Drives)
@@ -107,10 +107,10 @@ public static class TankPreview
 
             foreach (var state in states)
             {
-                var from = Path.Combine(library.CommonPath, state.InstallDir);
+                var installPath = Path.Combine(library.CommonPath, state.InstallDir);
                 // Entries with no install folder, or whose folder is gone, are left out, so
                 // GameCount counts only games present on disk.
-                if (string.IsNullOrWhiteSpace(state.InstallDir) || !Directory.Exists(from))
+                if (string.IsNullOrWhiteSpace(state.InstallDir) || !Directory.Exists(installPath))
                 {
                     continue;
                 }
@@ -120,11 +120,11 @@ public static class TankPreview
                 manifest.Games.Add(new ManifestGameEntry
                 {
                     Name = string.IsNullOrWhiteSpace(state.Name) ? state.InstallDir : state.Name,
-                    VirtualPath = from,
+                    VirtualPath = installPath,
                     AppId = state.AppId,
                     Status = GameStatus.Managed,
                     LastPlayed = state.LastPlayed,
-                    SizeDistribution = SizeDistribution.WholeOn(DriveRules.NormalizeDriveKey(from), Math.Max(0L, state.SizeOnDisk)),
+                    SizeDistribution = SizeDistribution.WholeOn(DriveRules.NormalizeDriveKey(installPath), Math.Max(0L, state.SizeOnDisk)),
                 });
             }
         }

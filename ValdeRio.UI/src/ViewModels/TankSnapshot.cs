@@ -154,7 +154,7 @@ public static class TankSnapshotBuilder
     {
         // Hotness compares against UTC now, so the cold window is counted in whole days from this
         // instant.
-        var today = DateTimeOffset.UtcNow;
+        var now = DateTimeOffset.UtcNow;
         var home = capacity.Home;
         var leftovers = orphans ?? Array.Empty<OrphanFolder>();
 
@@ -181,11 +181,11 @@ public static class TankSnapshotBuilder
         var homeKey = config.HomeDriveKey;
 
         // Ready Steam library drives the capacity report left out.
-        foreach (var placement in config.SteamLibraries.Select(DriveRules.NormalizeDriveKey).Where(key => key.Length > 0).Distinct(StringComparer.OrdinalIgnoreCase))
+        foreach (var libraryKey in config.SteamLibraries.Select(DriveRules.NormalizeDriveKey).Where(key => key.Length > 0).Distinct(StringComparer.OrdinalIgnoreCase))
         {
             // The home drive and drives the report already evaluated are skipped, so no drive gets
             // two zones.
-            if (string.Equals(placement, homeKey, StringComparison.OrdinalIgnoreCase) || mapKeys.Contains(placement))
+            if (string.Equals(libraryKey, homeKey, StringComparison.OrdinalIgnoreCase) || mapKeys.Contains(libraryKey))
             {
                 continue;
             }
@@ -195,7 +195,7 @@ public static class TankSnapshotBuilder
             {
                 // DriveInfo wants a root with a trailing separator, so one is appended to the
                 // normalized key.
-                var info = new DriveInfo(placement + Path.DirectorySeparatorChar);
+                var info = new DriveInfo(libraryKey + Path.DirectorySeparatorChar);
                 if (!info.IsReady)
                 {
                     continue;
@@ -203,15 +203,15 @@ public static class TankSnapshotBuilder
 
                 // The interface class is asked for only here; without kindOf the zone carries an
                 // empty kind label.
-                var kind = kindOf?.Invoke(placement) ?? DriveKind.Unknown;
+                var kind = kindOf?.Invoke(libraryKey) ?? DriveKind.Unknown;
                 heads.Add(new TankZone(
-                    placement, kind == DriveKind.Unknown ? string.Empty : DriveProfile.DescribeKind(kind),
+                    libraryKey, kind == DriveKind.Unknown ? string.Empty : DriveProfile.DescribeKind(kind),
                             IsHome: false, FreeGB: info.AvailableFreeSpace / BytesPerGB, KeepGB: 0, OtherGB: 0,
                             TotalGB: info.TotalSize / BytesPerGB)
                 { IsIncluded = false });
                 // Adding the key here keeps the launcher-library pass below from adding the same
                 // drive again.
-                mapKeys.Add(placement);
+                mapKeys.Add(libraryKey);
             }
             catch
             {
@@ -237,10 +237,10 @@ public static class TankSnapshotBuilder
 
         // Each game, by where it stands now: a stored game on its scratch drive, a game on the home drive, or one in a
         // library the map shows. Anything else counts as off the map.
-        var hotBefore = today.AddDays(-config.Placement.ColdAfterDays);
+        var hotBefore = now.AddDays(-config.Placement.ColdAfterDays);
         var games = new List<TankGame>();
         var elsewhere = 0;
-        var other = 0.0; // the gigabytes of the games standing on the home drive
+        var homeGamesGB = 0.0; // the gigabytes of the games standing on the home drive
         foreach (var game in manifest.Games)
         {
             // Sizes divide by 1024³, so a game of 53,687,091,200 bytes reads as 50 GB.
@@ -275,7 +275,7 @@ public static class TankSnapshotBuilder
                 where = null;
                 // Only home-drive games feed the home zone's OtherGB; stored and in-place games
                 // never count here.
-                other = other + gigabytes;
+                homeGamesGB += gigabytes;
             }
             else if (mapKeys.Contains(recordedKey))
             {
@@ -322,7 +322,7 @@ public static class TankSnapshotBuilder
             var freeGB = home.RawFreeBytes / BytesPerGB;
             homeZone = new TankZone(
                         home.DriveKey, home.Kind == DriveKind.Unknown ? string.Empty : DriveProfile.DescribeKind(home.Kind),
-                        IsHome: true, FreeGB: freeGB, KeepGB: 0, OtherGB: Math.Max(0, homeTotalGB - freeGB - other), TotalGB: homeTotalGB)
+                        IsHome: true, FreeGB: freeGB, KeepGB: 0, OtherGB: Math.Max(0, homeTotalGB - freeGB - homeGamesGB), TotalGB: homeTotalGB)
             { HomeFor = home.Launchers };
         }
 
