@@ -20,7 +20,7 @@ public static class HomePermissionDialog
         {
             // Closing the dialog without a button gives null, and the cast then yields null too,
             // so a dismissed question becomes Cancel rather than either answer.
-            HomePermissionChoice choice = HydraDialog.Ask(
+            return HydraDialog.Ask(
                 owner,
                 "This folder needs permission",
                 $"{problem.Launcher} installs somewhere Windows keeps locked",
@@ -30,8 +30,6 @@ public static class HomePermissionDialog
                 new DialogChoice("Pick a different folder", HomePermissionChoice.PickAnother),
                 new DialogChoice("Ask me each time", HomePermissionChoice.UseAdministrator, IsPrimary: true)) as HomePermissionChoice?
                 ?? HomePermissionChoice.Cancel;
-
-            return choice;
         }
 
         // Only one answer is offered, and the result is ignored: closing the box and clicking the

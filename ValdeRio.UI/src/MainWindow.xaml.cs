@@ -259,7 +259,7 @@ public partial class MainWindow : Window
                 // The picker opens once the window is idle.
                 Dispatcher.BeginInvoke(
                     new Action(ShowPlatformSelection),
-                    System.Windows.Threading.DispatcherPriority.ApplicationIdle);
+                    DispatcherPriority.ApplicationIdle);
             }
         }
         catch (Exception exception)
@@ -637,15 +637,15 @@ public partial class MainWindow : Window
                 () => StatusBar is { IsVisible: true } status
                     ? status.TransformToVisual(Walkthrough)
                         .TransformBounds(new Rect(0, 0, status.ActualWidth, status.ActualHeight))
-                    : (Rect?)null),
+                    : null),
             firstRun
                 ? new WalkthroughStep(
                     "That is the idea",
-                    $"Your launchers work exactly as they did. Next come three quick questions: where each launcher installs, which drives to include, and you are done. You can replay this tour from Settings.",
+                    "Your launchers work exactly as they did. Next come three quick questions: where each launcher installs, which drives to include, and you are done. You can replay this tour from Settings.",
                     () => null)
                 : new WalkthroughStep(
                     "That is all",
-                    $"Your launchers work exactly as they did. Come back here whenever you want to see where things are. You can replay this tour from Settings.",
+                    "Your launchers work exactly as they did. Come back here whenever you want to see where things are. You can replay this tour from Settings.",
                     () => null)
         ];
     }

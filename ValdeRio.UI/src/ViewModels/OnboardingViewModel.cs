@@ -301,10 +301,9 @@ public sealed class OnboardingViewModel : ObservableObject
     /// </summary>
     private void AddFolderFor(LauncherHomeOption row)
     {
-        var folder = _folderPicker.PickFolder("Choose the folder " + row.DisplayName + " installs into", row.Home?.Path);
-        if (string.IsNullOrWhiteSpace(folder)) return;
+        var path = _folderPicker.PickFolder("Choose the folder " + row.DisplayName + " installs into", row.Home?.Path);
+        if (string.IsNullOrWhiteSpace(path)) return;
 
-        var path = folder;
         var summary = DriveSummary(path);
         if (string.Equals(row.Launcher, nameof(GamePlatform.Steam), StringComparison.OrdinalIgnoreCase))
         {

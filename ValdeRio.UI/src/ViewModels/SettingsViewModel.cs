@@ -927,11 +927,8 @@ public sealed class SettingsViewModel : ObservableObject
     /// </summary>
     private void AddFolderFor(LauncherHomeRow row)
     {
-        var title = "Choose the folder " + row.DisplayName + " installs into";
-        var folder = _folderPicker.PickFolder(title, row.Path);
-        if (string.IsNullOrWhiteSpace(folder)) return;
-
-        var path = folder;
+        var path = _folderPicker.PickFolder("Choose the folder " + row.DisplayName + " installs into", row.Path);
+        if (string.IsNullOrWhiteSpace(path)) return;
 
         if (string.Equals(row.Launcher, nameof(GamePlatform.Steam), StringComparison.OrdinalIgnoreCase))
         {
