@@ -56,7 +56,7 @@ public sealed class GameMover(
 
         var (files, bytes) = Measure(source);
         Directory.CreateDirectory(target.Path);
-        var room = new DriveInfo(target.Path).AvailableFreeSpace - config.Current.DriveRules.MinimumFreeGB * (1L << 30);
+        var room = new DriveInfo(target.Path).AvailableFreeSpace - config.Current.DriveRules.MinimumFreeGB * SpaceManager.BytesPerGB;
         if (bytes > room)
         {
             logger.Warning(Module, $"{game.Name} needs {SizeDistribution.Humanize(bytes)}, but {target.DriveKey} has only {SizeDistribution.Humanize(Math.Max(room, 0))} to spare above its reserve; it was not moved.");

@@ -12,7 +12,7 @@ namespace ValdeRio.Engine;
 public sealed class SpaceManager(IConfigService config, IHydraManifestService manifest, IDriveProfiler profiler) : ISpaceManager
 {
     /// <summary>One gibibyte, as the configuration counts reserves and limits.</summary>
-    private const long BytesPerGB = 1024L * 1024L * 1024L;
+    internal const long BytesPerGB = 1024L * 1024L * 1024L;
 
     public SpaceCapacity GetCapacity()
     {
